@@ -38,10 +38,11 @@ public class TrayTests : IDisposable
     [Fact]
     public void TrayStartsTheEngineAndStartsItAgainAfterItDies()
     {
-        File.Delete(Path.Combine(TrayDir, ".tray-intro-seen"));
+        string marker = Path.Combine(TrayDir, ".tray-intro-seen");
+        File.Delete(marker);
         StartTray();
         Assert.True(WaitFor(() => Status() != null, 15), "the tray did not start the engine");
-        Assert.True(WaitFor(() => File.Exists(Path.Combine(TrayDir, ".tray-intro-seen")), 5), "the first-start notice left no marker");
+        Assert.True(WaitFor(() => File.Exists(marker), 5), "the first-start notice left no marker");
         KillEngines();
         Assert.True(WaitFor(() => Status() != null, 15), "the tray did not start the engine again");
     }
@@ -65,7 +66,7 @@ public class TrayTests : IDisposable
         Post("success=false&seconds=0");
         Assert.True(WaitFor(() => Status()?.Contains("lastJob") == true, 5));
         StartTray();
-        Thread.Sleep(6000); // past the tray's first tick, which reads that job as its baseline
+        Thread.Sleep(6000); // time for the starting tray to read that job as its baseline
         Post("success=true&seconds=1");
         bool failureShown = false;
         Assert.True(WaitFor(() =>
