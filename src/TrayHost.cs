@@ -44,7 +44,7 @@ internal static class TrayHost
         // Opened before the single-instance check so that a "--exit" caller and this tray share
         // the same manual-reset event.
         exitSignal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, ExitSignalName, out createdNew);
-        using (new System.Threading.Mutex(true, TrayMutexName, out startedNew))
+        using (System.Threading.Mutex trayMutex = new System.Threading.Mutex(true, TrayMutexName, out startedNew))
         {
             // Another tray already owns the mutex, so this instance quits without starting the
             // engine a second time.
@@ -65,6 +65,8 @@ internal static class TrayHost
             timer.Tick += delegate { EnsureEngineRunning(); RefreshStatus(); RefreshExecutionStatus(); if (ExitSignalled()) ExitAssistant(); };
             timer.Start();
             Application.Run(context);
+            // Released before it is closed, so a "--exit" caller polling it does not find it abandoned.
+            trayMutex.ReleaseMutex();
         }
     }
 
