@@ -7,7 +7,7 @@ using System.Windows.Forms;
 internal static class TrayHost
 {
     private static readonly string AppDir = AppDomain.CurrentDomain.BaseDirectory;
-    private static readonly string EnginePath = Path.Combine(AppDir, "图译工坊引擎.exe");
+    private static readonly string EnginePath = Path.Combine(AppDir, EngineName);
     private static readonly string DiagnosticPath = Path.Combine(AppDir, "diagnostics", "Run-Photoshop-COM-Diagnostic.bat");
     private static readonly string IconPath = Path.Combine(AppDir, "draretix-assistant.ico");
     private static readonly string IntroMarker = Path.Combine(AppDir, ".tray-intro-seen");
