@@ -319,8 +319,7 @@ internal static class TrayHost
         // since ProbeBusy returns false on any failure.
         if (busy || settle) return ExitBusyRefused;
         bool createdNew;
-        System.Threading.EventWaitHandle signal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, ExitSignalName, out createdNew);
-        try
+        using (System.Threading.EventWaitHandle signal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, ExitSignalName, out createdNew))
         {
             signal.Set();
             // Waits up to 16 × 500 ms = 8 s for the running tray to see the signal on its 5-second
@@ -331,7 +330,6 @@ internal static class TrayHost
                 System.Threading.Thread.Sleep(500);
             }
         }
-        finally { if (signal != null) signal.Dispose(); }
         // If the tray still holds the mutex, it has not closed (perhaps it refused because a job
         // started), so the engine is left running.
         if (TrayMutexHeld()) return ExitNotClosed;
