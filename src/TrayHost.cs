@@ -117,13 +117,10 @@ internal static class TrayHost
             Process p = processes[i];
             // Reading MainModule can throw for processes that cannot be opened; such a process is
             // skipped rather than counted as the engine.
-            try
-            {
-                // Only a process started from this install directory counts, so a same-named
-                // engine elsewhere is neither reported nor killed.
-                try { if (string.Equals(p.MainModule.FileName, EnginePath, StringComparison.OrdinalIgnoreCase)) return true; }
-                catch { }
-            }
+            // Only a process started from this install directory counts, so a same-named
+            // engine elsewhere is neither reported nor killed.
+            try { if (string.Equals(p.MainModule.FileName, EnginePath, StringComparison.OrdinalIgnoreCase)) return true; }
+            catch { }
             finally { p.Dispose(); }
         }
         return false;
@@ -154,18 +151,15 @@ internal static class TrayHost
             Process p = processes[i];
             try
             {
-                try
+                if (string.Equals(p.MainModule.FileName, EnginePath, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (string.Equals(p.MainModule.FileName, EnginePath, StringComparison.OrdinalIgnoreCase))
-                    {
-                        p.Kill();
-                        // Waits up to 3 s for each kill, so RestartEngine starts the new engine
-                        // only after the old one has had time to exit.
-                        p.WaitForExit(3000);
-                    }
+                    p.Kill();
+                    // Waits up to 3 s for each kill, so RestartEngine starts the new engine
+                    // only after the old one has had time to exit.
+                    p.WaitForExit(3000);
                 }
-                catch { }
             }
+            catch { }
             finally { p.Dispose(); }
         }
     }
